@@ -16,6 +16,14 @@ public sealed record ManagedConnectEnrollResponse(
     [property: JsonPropertyName("guest_ip")] string GuestIp,
     [property: JsonPropertyName("lease_expires_at")] DateTimeOffset LeaseExpiresAt);
 
+public sealed record ManagedConnectBootstrapResponse(
+    [property: JsonPropertyName("bootstrap_token")] string BootstrapToken,
+    [property: JsonPropertyName("assignment_id")] string AssignmentId,
+    [property: JsonPropertyName("network_id")] string NetworkId,
+    [property: JsonPropertyName("assigned_prefix")] string AssignedPrefix,
+    [property: JsonPropertyName("vm_ip")] string VmIp,
+    [property: JsonPropertyName("expires_at")] DateTimeOffset ExpiresAt);
+
 /// <summary>
 /// Only status and assignment id are positional without defaults; fields missing from the reply
 /// stay null, so readers must null-check them.

@@ -12,3 +12,10 @@ public enum MinecraftDesktopDetectionStatus
     Ambiguous,
     DetectionFailed
 }
+
+public sealed record MinecraftDesktopRegistration(string? DisplayName, string? Publisher, string? InstallLocation);
+
+public sealed record MinecraftDesktopDetectionResult(
+    MinecraftDesktopDetectionStatus Status,
+    string? ExecutablePath,
+    string? Source);

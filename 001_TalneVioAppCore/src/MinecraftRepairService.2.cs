@@ -187,7 +187,7 @@ public sealed class MinecraftRepairService
         if (result == MinecraftStoreResetResult.LocalProfileResetRequired)
             return await RepairStoreLocalProfileAsync(paths, backupDirectory, operationId, cancellationToken).ConfigureAwait(false);
         // Any result other than the two handled ones counts as a failed reset.
-        if (result != MinecraftStoreResetResult.ResetApplied) throw new MinecraftRepairException("MINECRAFT_STORE_RESET_FAILED", "reset", backupDirectory);
+        if (result != MinecraftStoreResetResult.NativeResetCompleted) throw new MinecraftRepairException("MINECRAFT_STORE_RESET_FAILED", "reset", backupDirectory);
         // Here the package reset has already replaced the profile, so there is no staged copy to
         // roll back to; a failure leaves the worlds in the backup only.
         try

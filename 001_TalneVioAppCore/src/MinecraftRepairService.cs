@@ -1,12 +1,5 @@
 namespace TalneVio.App.Core;
 
-public enum MinecraftRepairKind
-{
-    OptionsKeepWorlds,
-    WorldsOnly,
-    OptionsAndWorlds
-}
-
 public sealed record MinecraftRepairRequest(
     MinecraftRepairKind Kind,
     string ProfileRoot,
@@ -27,7 +20,7 @@ public sealed class MinecraftRepairException(
     string code,
     string stage,
     string? backupDirectory = null,
-    Exception? innerException = null) : Exception(code, innerException)
+    Exception? cause = null) : Exception(code, cause)
 {
     public string Code { get; } = code;
     public string Stage { get; } = stage;

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text.RegularExpressions;
@@ -125,6 +126,36 @@ public sealed partial class MinecraftWorldStarterClient
             // After a successful move the temporary no longer exists; on any failure or
             // cancellation the partial file is removed.
             if (File.Exists(temporary)) File.Delete(temporary);
+        }
+    }
+
+    private static void ValidateArchive(string path)
+    {
+        var info = new FileInfo(path);
+        try
+        {
+            if (!IsArchiveFileAllowed(info.Length, info.Attributes))
+            {
+                throw new InvalidDataException();
+            }
+            using var archive = ZipFile.OpenRead(path);
+            if (!IsEntryCountAllowed(archive.Entries.Count))
+            {
+                throw new InvalidDataException();
+            }
+            long expanded = 0;
+            foreach (var entry in archive.Entries)
+            {
+                if (!SafeEntryName(entry.FullName) ||
+                    !TryAccumulateExpandedBytes(expanded, entry.Length, out expanded))
+                {
+                    throw new InvalidDataException();
+                }
+            }
+        }
+        catch (InvalidDataException)
+        {
+            throw new MinecraftWorldStarterException("STARTER_UNSUPPORTED");
         }
     }
 

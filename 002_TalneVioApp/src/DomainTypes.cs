@@ -8,3 +8,8 @@ internal sealed record AnyDeskPortableArtifact(string Path, string Version, stri
 /// Launch outcome kind, paired with the artifact that was launched.
 /// </summary>
 internal sealed record AnyDeskPortableLaunchResult(AnyDeskPortableLaunchKind Kind, AnyDeskPortableArtifact Artifact);
+
+internal enum AnyDeskPortableLaunchKind
+{
+    Launched
+}

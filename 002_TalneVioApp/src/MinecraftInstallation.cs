@@ -54,3 +54,10 @@ internal sealed record MinecraftInstallation(
             true);
     }
 }
+
+internal enum MinecraftInstallationKind
+{
+    None,
+    Desktop,
+    Store
+}

@@ -206,6 +206,15 @@ internal static partial class UninstallService
         }
     }
 
+    private static async Task StopOwnedProcessAsync(Process process, CancellationToken cancellationToken)
+    {
+        process.CloseMainWindow();
+        if (await WaitForExitAsync(process, GracefulShutdownTimeout, cancellationToken)) return;
+        process.Kill(entireProcessTree: true);
+        if (await WaitForExitAsync(process, ForcedShutdownTimeout, cancellationToken)) return;
+        throw new InvalidOperationException("UNINSTALL_COMPONENT_SHUTDOWN_FAILED");
+    }
+
     private static bool HasExited(Process process)
     {
         try
