@@ -120,7 +120,7 @@ internal static partial class UninstallService
                 async _ => await RunWorkerStageAsync(expectedWorkerDirectory, "cleaning_connection", () =>
                     CleanupManagedConnectionAsync(suite.Components["parsec-zerotier"].ExecutablePath, expectedWorkerDirectory)),
                 async token => await RunWorkerStageAsync(expectedWorkerDirectory, "stopping_launcher", () =>
-                    StopManagedProcessesInRootAsync("TeldaRo", AppConfiguration.RootDirectory, token)),
+                    StopManagedProcessesInRootAsync("TalneVioApp", AppConfiguration.RootDirectory, token)),
                 handoff.CleanupManagedConnection,
                 CancellationToken.None);
             WriteWorkerStage(expectedWorkerDirectory, "runtime_shutdown_complete");
