@@ -116,7 +116,7 @@ public class MinecraftRepairTests
         var desktop = Profile(dir, "desktop", MinecraftRepairKind.Desktop);
         var store = Profile(dir, "store", MinecraftRepairKind.Store);
 
-        var results = await new MinecraftRepairService(new Resetter(storeReset, store.ProfileRoot)).RepairAllAsync([desktop, store]);
+        var results = await new MinecraftRepairService(new Resetter(storeReset, store.ProfileRoot), availableFreeSpace: _ => long.MaxValue).RepairAllAsync([desktop, store]);
 
         foreach (var (request, result) in new[] { desktop, store }.Zip(results))
         {
@@ -134,6 +134,7 @@ public class MinecraftRepairTests
     [Theory]
     [InlineData("locked", "MINECRAFT_REPAIR_LOCKED_FILE")]
     [InlineData("nested", "MINECRAFT_REPAIR_INVALID_PATH")]
+    [InlineData("full", "MINECRAFT_REPAIR_BACKUP_SPACE")]
     public async Task StopsBeforeChangingAnything(string fault, string code)
     {
         using var dir = new TempDir();
@@ -144,7 +145,7 @@ public class MinecraftRepairTests
             : null;
 
         var error = await Assert.ThrowsAsync<MinecraftRepairException>(() =>
-            new MinecraftRepairService(new Resetter(MinecraftStoreResetResult.NativeResetCompleted, request.ProfileRoot)).RepairAsync(request));
+            new MinecraftRepairService(new Resetter(MinecraftStoreResetResult.NativeResetCompleted, request.ProfileRoot), availableFreeSpace: _ => fault == "full" ? 64L << 20 : long.MaxValue).RepairAsync(request));
 
         Assert.Equal((code, "preflight"), (error.Code, error.Stage));
         Assert.Equal("gfx_viewdistance:200", File.ReadAllText(dir.Combine("desktop/games/com.mojang/minecraftpe/options.txt")));
