@@ -226,7 +226,7 @@ public class ComponentStoreTests
     }
 
     [Fact]
-    public async Task IgnoresARecordPointingOutsideItsComponent()
+    public async Task IgnoresAnEmptyRecordOrOnePointingOutsideItsComponent()
     {
         using var dir = new TempDir();
         var store = new ComponentStore(dir.Path);
@@ -234,6 +234,8 @@ public class ComponentStoreTests
 
         await store.ActivateAsync("minecraft-codebuilder", Component("bridge"u8.ToArray()), foreign);
 
+        Assert.Null(await store.ReadCurrentAsync("minecraft-codebuilder"));
+        dir.Write("minecraft-codebuilder/current.json", "{}");
         Assert.Null(await store.ReadCurrentAsync("minecraft-codebuilder"));
     }
 }
@@ -274,5 +276,17 @@ public class SuiteRetentionTests
         Assert.True(Directory.Exists(dir.Combine("components", "parsec-zerotier", "1.2.0")));
         Assert.Equal(oldSuiteRunning, Directory.Exists(dir.Combine("versions", second.SuiteVersion)));
         Assert.Equal(oldSuiteRunning, Directory.Exists(dir.Combine("components", "minecraft-codebuilder", "1.1.0")));
+    }
+
+    [Fact]
+    public async Task RewritesATruncatedHistory()
+    {
+        using var dir = new TempDir();
+        var history = dir.Write("state/suite-history.json", "{\"schemaVersion\":1,\"suites\":[{\"SchemaVersion\":1,");
+        var suite = Suite(dir, "1.0.0", 'a');
+
+        await new SuiteRetention(dir.Combine("state"), dir.Combine("versions"), dir.Combine("components")).RecordHealthyAsync(suite, null, _ => false);
+
+        Assert.Equal("1.0.0", System.Text.Json.JsonSerializer.Deserialize<SuiteHistory>(File.ReadAllText(history))!.Suites.Single().SuiteVersion);
     }
 }

@@ -33,7 +33,7 @@ public sealed class ComponentStore
                 + Path.DirectorySeparatorChar;
             // A record whose executable lies outside the component's own directory is treated as
             // absent, as is a null or malformed record.
-            return component is null ||
+            return component?.ExecutablePath is null ||
                    !Path.GetFullPath(component.ExecutablePath).StartsWith(
                        componentRoot, StringComparison.OrdinalIgnoreCase)
                 ? null

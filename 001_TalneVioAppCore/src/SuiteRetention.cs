@@ -55,7 +55,7 @@ public sealed class SuiteRetention(string stateDirectory, string versionsDirecto
    // than failing the recording.
    return history?.SchemaVersion == 1 && history.Suites is { Count: <= 2 } ? history.Suites : [];
   }
-  catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { return []; }
+  catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or CatalogException) { return []; }
  }
 
  private static void Prune(string root, IEnumerable<string> retainedExecutables, Func<string, bool> isExecutableRunning)
