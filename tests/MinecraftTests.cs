@@ -87,10 +87,11 @@ public class MinecraftOptionsTests
 
 public class MinecraftRepairTests
 {
-    private sealed class Resetter(MinecraftStoreResetResult result, string profileRoot) : IMinecraftStoreResetter
+    private sealed class Resetter(MinecraftStoreResetResult result, string profileRoot, CancellationTokenSource? cancel = null) : IMinecraftStoreResetter
     {
         public Task<MinecraftStoreResetResult> ResetExactPackageAsync(CancellationToken cancellationToken)
         {
+            cancel?.Cancel();
             // A native reset replaces the package's profile; otherwise the service resets it itself.
             if (result == MinecraftStoreResetResult.NativeResetCompleted) Directory.Delete(profileRoot, true);
             return Task.FromResult(result);
@@ -151,6 +152,19 @@ public class MinecraftRepairTests
         Assert.Equal("gfx_viewdistance:200", File.ReadAllText(dir.Combine("desktop/games/com.mojang/minecraftpe/options.txt")));
         Assert.False(Directory.Exists(dir.Combine("backup")));
         Assert.True(File.Exists(dir.Combine("identity", "token")));
+    }
+
+    [Fact]
+    public async Task CancellingBeforeTheProfileMovesKeepsIt()
+    {
+        using var dir = new TempDir();
+        var request = Profile(dir, "store", MinecraftRepairKind.Store);
+        using var cancel = new CancellationTokenSource();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            new MinecraftRepairService(new Resetter(MinecraftStoreResetResult.LocalProfileResetRequired, request.ProfileRoot, cancel), availableFreeSpace: _ => long.MaxValue).RepairAsync(request, cancel.Token));
+
+        Assert.Equal("gfx_viewdistance:200", File.ReadAllText(dir.Combine("store/games/com.mojang/minecraftpe/options.txt")));
     }
 }
 

@@ -342,9 +342,10 @@ public sealed class MinecraftRepairService
 
     private static void RollBackDesktop(string profileRoot, string stagingDirectory, bool originalExisted, bool profileMoved, CancellationToken cancellationToken)
     {
-        // Whatever the failed repair built at the profile path is deleted first, so the staged
-        // original can be moved back into an empty place.
-        if (Directory.Exists(profileRoot)) DeleteTree(profileRoot, cancellationToken);
+        // Once the original is staged, whatever the failed repair built at the profile path is
+        // deleted first, so the staged original can be moved back into an empty place; an
+        // original that never moved is left where it is.
+        if (profileMoved && Directory.Exists(profileRoot)) DeleteTree(profileRoot, cancellationToken);
         if (profileMoved && Directory.Exists(stagingDirectory)) Directory.Move(stagingDirectory, profileRoot);
         else if (!originalExisted && Directory.Exists(profileRoot)) DeleteTree(profileRoot, cancellationToken);
     }
