@@ -102,12 +102,12 @@ public sealed class MinecraftRepairService
         var results = new List<MinecraftRepairResult>(prepared.Count);
         // Repairs run one after another; if one throws, later installations are not touched,
         // although their verified backups already exist.
-        foreach (var prepared_repair in prepared)
-            results.Add(prepared_repair.Paths.Kind switch
+        foreach (var preparedRepair in prepared)
+            results.Add(preparedRepair.Paths.Kind switch
             {
-                MinecraftRepairKind.Desktop => await RepairDesktopAsync(prepared_repair.Paths, prepared_repair.BackupDirectory, prepared_repair.OperationId, cancellationToken).ConfigureAwait(false),
-                MinecraftRepairKind.Store => await RepairStoreAsync(prepared_repair.Paths, prepared_repair.BackupDirectory, prepared_repair.OperationId, cancellationToken).ConfigureAwait(false),
-                _ => throw new MinecraftRepairException("MINECRAFT_REPAIR_INVALID_KIND", "preflight", prepared_repair.BackupDirectory)
+                MinecraftRepairKind.Desktop => await RepairDesktopAsync(preparedRepair.Paths, preparedRepair.BackupDirectory, preparedRepair.OperationId, cancellationToken).ConfigureAwait(false),
+                MinecraftRepairKind.Store => await RepairStoreAsync(preparedRepair.Paths, preparedRepair.BackupDirectory, preparedRepair.OperationId, cancellationToken).ConfigureAwait(false),
+                _ => throw new MinecraftRepairException("MINECRAFT_REPAIR_INVALID_KIND", "preflight", preparedRepair.BackupDirectory)
             });
         // Identity caches are cleared only after every installation has been repaired, so a failed
         // repair never leaves the user signed out as well.

@@ -197,9 +197,9 @@ public sealed partial class MinecraftWorldStarterClient
     {
         // Cached files last written more than 24 hours before the clock are deleted.
         var cutoff = _clock().UtcDateTime.AddHours(-24);
-        foreach (var directoryPath in Directory.EnumerateFiles(_cacheDirectory, "world-*"))
+        foreach (var filePath in Directory.EnumerateFiles(_cacheDirectory, "world-*"))
         {
-            var info = new FileInfo(directoryPath);
+            var info = new FileInfo(filePath);
             // Only names this class creates are touched, and reparse points are skipped so a link
             // is never followed.
             if (!CacheNamePattern().IsMatch(info.Name) ||
