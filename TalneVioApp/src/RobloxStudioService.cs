@@ -8,7 +8,6 @@ using Microsoft.Win32;
 
 namespace TalneVio.App;
 
-// MONOLITH: RobloxStudioService.cs FUNC: Library + process detection and launch.
 internal sealed class RobloxStudioService
 {
     private static readonly TimeSpan ExitTimeout = TimeSpan.FromSeconds(5);
@@ -48,11 +47,11 @@ internal sealed class RobloxStudioService
                 }
                 catch (SecurityException)
                 {
-                    // SYNC: Registry is only an additional signal.
+                    // Registry is only an additional signal.
                 }
                 catch (UnauthorizedAccessException)
                 {
-                    // SYNC: Registry is only an additional signal.
+                    // Registry is only an additional signal.
                 }
             }
         }
@@ -82,11 +81,11 @@ internal sealed class RobloxStudioService
             }
             catch (IOException)
             {
-                // SYNC: A root may disappear between initialization and enumeration.
+                // A root may disappear between initialization and enumeration.
             }
             catch (UnauthorizedAccessException)
             {
-                // SYNC: Detection remains fail-closed for an inaccessible root.
+                // Detection remains fail-closed for an inaccessible root.
             }
         }
 
@@ -164,7 +163,7 @@ internal sealed class RobloxStudioService
                     try { await process.WaitForExitAsync(timeout.Token); }
                     catch (InvalidOperationException)
                     {
-                        // SYNC: The process may have exited after the identity check.
+                        // The process may have exited after the identity check.
                     }
                 }));
             }
@@ -289,7 +288,7 @@ internal sealed class RobloxStudioService
             catch (Win32Exception)
             {
                 windows = new Dictionary<int, nint>();
-                // SYNC: An unknown lookup result must suppress fail-open duplicate
+                // An unknown lookup result must suppress fail-open duplicate
                 // launches; per-process subsequent attempts still use their timeout.
                 windowLookupFailed = ids.Count > 0;
             }
