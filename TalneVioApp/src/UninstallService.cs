@@ -349,11 +349,7 @@ internal static partial class UninstallService
             var exitCode = await UninstallShutdownCoordinator.WaitForCleanupExitOrTerminateAsync(
                 token => WaitForProcessExitCodeAsync(process, token),
                 () => process.HasExited,
-                () =>
-                {
-                    process.Kill(true);
-                    return;
-                },
+                () => process.Kill(true),
                 ManagedConnectionCleanupTimeout,
                 ForcedShutdownTimeout,
                 CancellationToken.None);
